@@ -251,6 +251,58 @@ namespace WxDocEditor
             return "";
         }
 
+        //启动编辑器打开文档
+        void OpenFile(string localFile)
+        {
+            string type = Path.GetExtension(localFile).TrimStart('.').ToLower();
+            if (type == "doc" || type == "docx")
+            {
+                Microsoft.Office.Interop.Word.Application word = new Microsoft.Office.Interop.Word.Application();
+                word.DocumentOpen += word_DocumentOpen;
+                word.DocumentBeforeClose += word_DocumentBeforeClose;
+                word.DocumentBeforeSave += word_DocumentBeforeSave;
+                word.DocumentBeforePrint += word_DocumentBeforePrint;
+                word.Visible = true;
+                word.Documents.Open(localFile);
+            }
+            else if (type == "xls" || type == "xlsx")
+            {
+                Microsoft.Office.Interop.Excel.Application excel = new Microsoft.Office.Interop.Excel.Application();
+                excel.WorkbookOpen += excel_WorkbookOpen;
+                excel.WorkbookBeforeClose += excel_WorkbookBeforeClose;
+                excel.WorkbookBeforeSave += excel_WorkbookBeforeSave;
+                excel.WorkbookBeforePrint += excel_WorkbookBeforePrint;
+                excel.Visible = true;
+                excel.Workbooks.Open(localFile);
+            }
+            else if (type == "ppt" || type == "pptx")
+            {
+                Microsoft.Office.Interop.PowerPoint.Application ppt = new Microsoft.Office.Interop.PowerPoint.Application();
+                ppt.PresentationOpen += ppt_PresentationOpen;
+                ppt.PresentationBeforeSave += ppt_PresentationBeforeSave;
+                ppt.PresentationPrint += ppt_PresentationPrint;
+                ppt.Presentations.Open(localFile);
+            }
+            else if (type == "pdf")
+            {
+                System.Diagnostics.Process.Start(GetIStylePdfPath(), "\"" + localFile + "\"");
+                OnDocOpen();
+            }
+        }
+
+        //窗口的显示与隐藏必须在窗口线程中进行
+        protected override void SetVisibleCore(bool value)
+        {
+            if (InvokeRequired)
+            {
+                Invoke(new Action<bool>(SetVisibleCore), value);
+            }
+            else
+            {
+                base.SetVisibleCore(value);
+            }
+        }
+
         //阅读模式自动关闭文件
         private void word_DocumentBeforeClose(Document Doc, ref bool Cancel)
         {
