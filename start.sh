@@ -18,5 +18,9 @@ if ! (exec 3<>"/dev/tcp/127.0.0.1/$PORT") 2>/dev/null; then
     nohup mono stubs/FileService/bin/Debug/net48/FileService.exe "$PORT" "$RUN/data" >> "$RUN/fileservice.log" 2>&1 &
     sleep 1
 fi
+# Mono knows another process by its executable's name: a copy of mono named WxDocEditor lets the
+# program's single-instance check see a running instance, as it does on Windows.
+MONO=$(readlink -f "$(command -v mono)")
+[ -x "$RUN/WxDocEditor" ] || ln -f "$MONO" "$RUN/WxDocEditor" 2>/dev/null || cp "$MONO" "$RUN/WxDocEditor"
 export DISPLAY=${DISPLAY:-:99} MONO_IOMAP=all
-exec mono src/bin/Debug/net48/WxDocEditor.exe "/EAP:http%3A%2F%2F127.0.0.1%3A$PORT" /dbno:1 "$@"
+exec "$RUN/WxDocEditor" src/bin/Debug/net48/WxDocEditor.exe "/EAP:http%3A%2F%2F127.0.0.1%3A$PORT" /dbno:1 "$@"

@@ -69,6 +69,7 @@ namespace Microsoft.Office.Interop.Excel
         public Workbook Open(string Filename)
         {
             Workbook wb = new Workbook(application, Filename);
+            wb.Show(application.Visible);
             application.RaiseOpen(wb);
             return wb;
         }
@@ -76,12 +77,10 @@ namespace Microsoft.Office.Interop.Excel
 
     public class Workbook : OfficeFile
     {
-        internal Workbook(Application application, string fileName) : base(fileName, application.Workbooks, application.Visible)
+        internal Workbook(Application application, string fileName) : base(fileName, application.Workbooks)
         {
             Application = application;
-            int count = 0;
-            StandInWindow.OnUiThread(() => count = Window.Body.Text.Split('\f').Length);
-            Sheets = Enumerable.Range(0, count).Select(i => new Worksheet(this)).ToList();
+            Sheets = Enumerable.Range(0, Text.Split('\f').Length).Select(i => new Worksheet(this)).ToList();
         }
 
         public Application Application { get; }

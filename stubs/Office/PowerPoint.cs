@@ -45,6 +45,7 @@ namespace Microsoft.Office.Interop.PowerPoint
         public Presentation Open(string FileName)
         {
             Presentation pres = new Presentation(application, FileName);
+            pres.Show(true);
             application.RaiseOpen(pres);
             return pres;
         }
@@ -54,7 +55,7 @@ namespace Microsoft.Office.Interop.PowerPoint
     {
         readonly Application application;
 
-        internal Presentation(Application application, string fileName) : base(fileName, application.Presentations, true)
+        internal Presentation(Application application, string fileName) : base(fileName, application.Presentations)
         {
             this.application = application;
         }

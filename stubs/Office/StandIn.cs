@@ -19,18 +19,24 @@ namespace Microsoft.Office.StandIn
         readonly IList files;
         internal StandInWindow Window;
         internal bool Closed;
+        internal readonly string Text;
 
         public string FullName { get; }
         public bool Saved { get; set; } = true;
 
-        protected OfficeFile(string fileName, IList files, bool visible)
+        protected OfficeFile(string fileName, IList files)
         {
             FullName = Path.GetFullPath(fileName);
             stream = new FileStream(FullName, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
-            string text = new StreamReader(stream, Encoding.UTF8).ReadToEnd();
+            Text = new StreamReader(stream, Encoding.UTF8).ReadToEnd();
             this.files = files;
+        }
+
+        /// <summary>Shows the opened file in its window once the application knows it.</summary>
+        internal void Show(bool visible)
+        {
             lock (files) files.Add(this);
-            StandInWindow.OnUiThread(() => Window = new StandInWindow(this, text, visible));
+            StandInWindow.OnUiThread(() => Window = new StandInWindow(this, visible));
         }
 
         /// <summary>Raises the application's save, print or close event; true when a handler cancels.</summary>
@@ -90,7 +96,7 @@ namespace Microsoft.Office.StandIn
             return cancel;
         }
 
-        protected void ShowState() => StandInWindow.OnUiThread(() => Window.ShowState());
+        protected void ShowState() => StandInWindow.OnUiThread(() => Window?.ShowState());
     }
 
     /// <summary>The stand-in applications' document window.</summary>
@@ -102,12 +108,12 @@ namespace Microsoft.Office.StandIn
         readonly OfficeFile file;
         bool userClosing;
 
-        internal StandInWindow(OfficeFile file, string text, bool visible)
+        internal StandInWindow(OfficeFile file, bool visible)
         {
             this.file = file;
             Text = Path.GetFileName(file.FullName);
             ClientSize = new Size(640, 400);
-            Body.Text = text;
+            Body.Text = file.Text;
             Body.TextChanged += (s, e) => file.Saved = false;
             FlowLayoutPanel bar = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true };
             AddButton(bar, "Save", () => file.UserSave(false));

@@ -77,6 +77,7 @@ namespace Microsoft.Office.Interop.Word
         public Document Open(object FileName)
         {
             Document doc = new Document(application, (string)FileName);
+            doc.Show(application.Visible);
             application.RaiseOpen(doc);
             return doc;
         }
@@ -87,7 +88,7 @@ namespace Microsoft.Office.Interop.Word
         string password;
         bool trackRevisions, showRevisions;
 
-        internal Document(Application application, string fileName) : base(fileName, application.Documents, application.Visible)
+        internal Document(Application application, string fileName) : base(fileName, application.Documents)
         {
             Application = application;
         }
