@@ -124,7 +124,8 @@ namespace WxDocEditor.Tests
             Console.SetOut(Printed);
             try
             {
-                type.GetMethod(args[1]).Invoke(Activator.CreateInstance(type), args.Skip(2).ToArray());
+                MethodInfo test = type.GetMethod(args[1]);
+                test.Invoke(Activator.CreateInstance(type), test.GetParameters().Select((parameter, i) => Convert.ChangeType(args[i + 2], parameter.ParameterType)).ToArray());
             }
             catch (TargetInvocationException ex)
             {
