@@ -97,9 +97,10 @@ namespace WxDocEditor.Tests
             string command = "\"" + type.Assembly.Location + "\" " + type.FullName + " " + test + " " +
                 string.Join(" ", (args ?? new object[0]).Select(arg => "\"" + arg.ToString().Replace("\"", "\\\"") + "\""));
             string errors = "";
-            // One retry: the program sets its window's text from worker threads, which Mono's
-            // WinForms now and then does not survive.
-            for (int attempt = 0; attempt < 2; attempt++)
+            // Up to three tries: the program activates its window and sets its text from worker
+            // threads, which Mono's WinForms now and then does not survive (a NullReferenceException
+            // in XplatUIX11.Activate on the download thread).
+            for (int attempt = 0; attempt < 3; attempt++)
             {
                 using (Process child = Process.Start(new ProcessStartInfo("mono", command) { UseShellExecute = false, RedirectStandardError = true }))
                 {
