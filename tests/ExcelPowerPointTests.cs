@@ -35,7 +35,7 @@ namespace WxDocEditor.Tests
                 Run run = new Run(site.Url, editMode);
                 run.Window.Press(button);
                 Assert.Equal(refusal, Harness.Answer());
-                Assert.Equal("原表", File.ReadAllText(run.LocalCopy("报表.xlsx")));
+                Assert.Equal("原表", File.ReadAllText(Harness.LocalCopy("报表.xlsx")));
                 run.Window.Press("Close");
                 Assert.True(run.Ended());
             }
@@ -75,7 +75,7 @@ namespace WxDocEditor.Tests
                 if (fileName.EndsWith("pptx"))
                     window.Press("Close");
                 Assert.True(run.Ended());
-                Harness.WaitFor(() => !File.Exists(run.LocalCopy(fileName)));
+                Harness.WaitFor(() => !File.Exists(Harness.LocalCopy(fileName)));
                 Assert.Null(site.LockedBy);
             }
         }

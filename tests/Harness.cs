@@ -47,7 +47,7 @@ namespace WxDocEditor.Tests
         public void Dispose() => service.Stop();
     }
 
-    /// <summary>The program started in this process as the web site starts it, as 张三 (E001) on attachment 1001.</summary>
+    /// <summary>The program started once in this process as the web site starts it, as 张三 (E001) on attachment 1001.</summary>
     sealed class Run
     {
         readonly Thread thread;
@@ -55,8 +55,6 @@ namespace WxDocEditor.Tests
         public Run(string url, string editMode, params string[] more)
         {
             Type program = typeof(FrmMain).Assembly.GetType("WxDocEditor.Program");
-            foreach (FieldInfo field in program.GetFields(BindingFlags.Public | BindingFlags.Static))
-                field.SetValue(null, field.FieldType == typeof(bool) ? (object)false : "");
             string[] args = new[] { "/EAP:" + HttpUtility.UrlEncode(url), "/dbno:1", "/EmpHash:E001",
                 "/EmpName:" + HttpUtility.UrlEncode("张三"), "/AccId:1001", "/EditMode:" + editMode }.Concat(more).ToArray();
             MethodInfo main = program.GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
@@ -79,7 +77,6 @@ namespace WxDocEditor.Tests
         }
 
         public string Info => Form.Controls.OfType<TextBox>().First().Text;
-        public string LocalCopy(string fileName) => Path.Combine(Application.UserAppDataPath, fileName);
     }
 
     static class Harness
@@ -141,8 +138,10 @@ namespace WxDocEditor.Tests
         {
             Environment.SetEnvironmentVariable("HOME", TempFolder());
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", TempFolder());
-            ThreadPool.SetMinThreads(16, 16);
         }
+
+        /// <summary>The program's copy of a downloaded file in its work folder.</summary>
+        public static string LocalCopy(string fileName) => Path.Combine(Application.UserAppDataPath, fileName);
 
         public static string TempFolder()
         {

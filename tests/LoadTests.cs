@@ -93,7 +93,7 @@ namespace WxDocEditor.Tests
             Run run = new Run(url, "0", "/EmpHash:" + empHash);
             string info = Harness.WaitFor(() => run.Info.StartsWith("请求文件失败") ? run.Info : null);
             Assert.StartsWith(error, info);
-            Assert.True(info.Length > error.Length || site != "unreachable");
+            Assert.NotEqual("请求文件失败：", info);
             run.Form.Invoke(new Action(run.Form.Close));
             Assert.True(run.Ended());
         }
@@ -107,7 +107,7 @@ namespace WxDocEditor.Tests
             if (Harness.Isolated(new object[] { holder, warning })) return;
             using (Site site = new Site("合同.docx", "原文", holder == "open" ? null : holder))
             {
-                string localCopy = Path.Combine(Application.UserAppDataPath, "合同.docx");
+                string localCopy = Harness.LocalCopy("合同.docx");
                 FileStream open = holder == "open" ? new FileStream(localCopy, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite) : null;
                 Run run = new Run(site.Url, "0");
                 if (warning != "")
@@ -151,7 +151,7 @@ namespace WxDocEditor.Tests
                 string record = Path.Combine(Environment.GetEnvironmentVariable("HOME"), "iStylePDF.txt");
                 Assert.Equal(warning == "", File.Exists(record));
                 if (warning == "")
-                    Assert.Equal(Path.Combine(Application.UserAppDataPath, "扫描件.pdf"), Harness.WaitFor(() => File.ReadAllText(record).Trim()));
+                    Assert.Equal(Harness.LocalCopy("扫描件.pdf"), Harness.WaitFor(() => File.ReadAllText(record).Trim()));
             }
         }
 

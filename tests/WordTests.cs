@@ -58,7 +58,7 @@ namespace WxDocEditor.Tests
                 Run run = new Run(site.Url, editMode, signType);
                 run.Window.Press(button);
                 Assert.Equal(refusal, Harness.Answer());
-                Assert.Equal("原文", File.ReadAllText(run.LocalCopy("合同.docx")));
+                Assert.Equal("原文", File.ReadAllText(Harness.LocalCopy("合同.docx")));
                 run.Window.Press("Close");
                 Assert.True(run.Ended());
                 Assert.Equal("原文", site.Stored);
@@ -120,7 +120,7 @@ namespace WxDocEditor.Tests
                 Assert.Equal(Success, Harness.Answer(DialogResult.Yes));
                 Assert.True(run.Ended());
                 Assert.Equal("原文一", site.Stored);
-                Harness.WaitFor(() => !File.Exists(run.LocalCopy("合同.docx")));
+                Harness.WaitFor(() => !File.Exists(Harness.LocalCopy("合同.docx")));
             }
         }
 
@@ -149,7 +149,7 @@ namespace WxDocEditor.Tests
                 }
                 Assert.True(run.Ended());
                 Assert.Equal(lockAfter, site.LockedBy ?? "");
-                Assert.False(File.Exists(run.LocalCopy("合同.docx")));
+                Assert.False(File.Exists(Harness.LocalCopy("合同.docx")));
                 Assert.Equal("原文", site.Stored);
             }
         }

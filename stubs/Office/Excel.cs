@@ -86,13 +86,8 @@ namespace Microsoft.Office.Interop.Excel
         public Application Application { get; }
         public List<Worksheet> Sheets { get; }
 
-        public void Close(object SaveChanges, object Filename, object RouteWorkbook)
-        {
-            if (SaveChanges is bool save && save) Save();
-            Close();
-        }
+        public void Close(object SaveChanges, object Filename, object RouteWorkbook) => Close();
 
-        internal void Refresh() => ShowState();
         internal override bool BeforeSave(bool saveAsUI) => Application.RaiseBeforeSave(this, saveAsUI);
         internal override bool BeforePrint() => Application.RaiseBeforePrint(this);
         internal override bool BeforeClose() => Application.RaiseBeforeClose(this);
@@ -114,7 +109,7 @@ namespace Microsoft.Office.Interop.Excel
         public void Protect(object Password, params object[] options)
         {
             ProtectContents = true;
-            workbook.Refresh();
+            workbook.ShowState();
         }
     }
 }

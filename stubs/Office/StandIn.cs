@@ -96,7 +96,7 @@ namespace Microsoft.Office.StandIn
             return cancel;
         }
 
-        protected void ShowState() => StandInWindow.OnUiThread(() => Window?.ShowState());
+        internal void ShowState() => StandInWindow.OnUiThread(() => Window?.ShowState());
     }
 
     /// <summary>The stand-in applications' document window.</summary>

@@ -120,11 +120,7 @@ namespace Microsoft.Office.Interop.Word
             ShowState();
         }
 
-        public void Close(ref object SaveChanges, ref object OriginalFormat, ref object RouteDocument)
-        {
-            if (SaveChanges is bool save && save) Save();
-            Close();
-        }
+        public void Close(ref object SaveChanges, ref object OriginalFormat, ref object RouteDocument) => Close();
 
         internal override bool BeforeSave(bool saveAsUI) => Application.RaiseBeforeSave(this, saveAsUI);
         internal override bool BeforePrint() => Application.RaiseBeforePrint(this);
