@@ -169,9 +169,9 @@ namespace WxDocEditor
                     url2 += "&FtpId=" + Program.FtpId;
                 }
                 var http = (HttpWebRequest)WebRequest.Create(url2);
-                var resp = (HttpWebResponse)http.GetResponse();
-                Stream stream = resp.GetResponseStream();
-                Stream fileStream = new FileStream(localFile, FileMode.Create);
+                using var resp = (HttpWebResponse)http.GetResponse();
+                using Stream stream = resp.GetResponseStream();
+                using Stream fileStream = new FileStream(localFile, FileMode.Create);
                 int readLen = 0;
                 byte[] data = new byte[4096];
                 int dataLen = stream.Read(data, 0, data.Length);
@@ -741,6 +741,7 @@ namespace WxDocEditor
         //监控修改到期后必须上传文档
         void WatchFile()
         {
+        check:
             //检查文档是否已经被修改过
             string localPath = Path.Combine(filePath, fileName);
             DateTime now = System.IO.File.GetLastWriteTime(localPath);
@@ -773,9 +774,8 @@ namespace WxDocEditor
             {
                 //每隔1秒检查1次
                 Thread.Sleep(1000);
-                // Repeats by recursion once per second, so every second of an open document adds a
-                // stack frame to this thread; a long session deepens the stack accordingly.
-                WatchFile();
+                // Repeats by jumping back, so a long session does not deepen this thread's stack.
+                goto check;
             }
         }
 
@@ -843,10 +843,10 @@ namespace WxDocEditor
                             }
                             requestStream.Write(buffer, 0, bytesRead);
                             bytesGot += bytesRead;
-                            // Here 100 * bytesGot is promoted to long only because fi.Length is
-                            // long, so the division stays in 64-bit; an empty file never enters
-                            // the loop, so the divisor is never zero here.
-                            progressBar.Value = (int)(100 * bytesGot / fi.Length);
+                            // Computed in long so 100 * bytesGot cannot overflow int for files
+                            // above about 21 MB; an empty file never enters the loop, so the
+                            // divisor is never zero here.
+                            progressBar.Value = (int)(100L * bytesGot / fi.Length);
                             bytesRead = fileStream.Read(buffer, 0, buffer.Length);
                         }
                         requestStream.Write(bondaryLastBytes, 0, bondaryLastBytes.Length);
@@ -972,10 +972,11 @@ namespace WxDocEditor
             else
             {
                 //正在下载线程，必须终止
-                if (thDownload != null)
+                if (thDownload != null && this.Text == "正在加载文档")
                 {
                     // Aborts the download so it cannot open Office after the form has gone; Join
-                    // waits until the thread has ended.
+                    // waits until the thread has ended. A forced close comes after the download,
+                    // often from the download thread itself, which a Join would wait on forever.
                     thDownload.Abort();
                     thDownload.Join();
                 }

@@ -29,7 +29,7 @@ namespace WxDocEditor
         /// <returns>返回被替换后的json字符串</returns>
         private static string ReplaceJson(string json)
         {
-            string str = json.Replace("\\u000d", "\r").Replace("\\u000a", "\n").Replace("\\u003c", "<").Replace("\\u003d", "=").Replace("\\u003e", ">").Replace("\\u0027", "\\\"");
+            string str = json.Replace("\\u000d", "\r").Replace("\\u000a", "\n").Replace("\\u003c", "<").Replace("\\u003d", "=").Replace("\\u003e", ">").Replace("\\u0027", "'");
             return str;
         }
 

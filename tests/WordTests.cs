@@ -124,6 +124,23 @@ namespace WxDocEditor.Tests
             }
         }
 
+        [Fact]
+        public void J11_ADocumentOver21MBUploads()
+        {
+            if (Harness.Isolated()) return;
+            using (Site site = new Site("合同.docx", "原文"))
+            {
+                Run run = new Run(site.Url, "0");
+                Assert.NotNull(run.Window);
+                // Written as Office writes a large save, beside the stand-in's own handle.
+                using (FileStream file = new FileStream(Harness.LocalCopy("合同.docx"), FileMode.Create, FileAccess.Write, FileShare.ReadWrite))
+                    file.Write(new byte[22 << 20], 0, 22 << 20);
+                Assert.Equal(Success, Harness.Answer(DialogResult.Yes));
+                Assert.True(run.Ended());
+                Assert.Equal(22 << 20, new FileInfo(Path.Combine(site.Data, "files", "1001")).Length);
+            }
+        }
+
         [Theory]
         [InlineData("0", "")]
         [InlineData("1", "E001")]
