@@ -10,7 +10,7 @@ namespace WxDocEditor.Tests
         [Theory]
         [InlineData("报表.xlsx", "1", "受保护的工作表: 2/2")]
         [InlineData("演示.pptx", "0", "")]
-        public void J8_ReadingProtectsEverySheetAndPresentationsOpen(string fileName, string editMode, string status)
+        public void ReadingProtectsEverySheetAndPresentationsOpen(string fileName, string editMode, string status)
         {
             if (Harness.Isolated(new object[] { fileName, editMode, status })) return;
             using (Site site = new Site(fileName, "一\f二"))
@@ -27,7 +27,7 @@ namespace WxDocEditor.Tests
         [Theory]
         [InlineData("0", "Save As", "不能另存在线编辑的文件！")]
         [InlineData("1", "Save", "阅览中的文件不能进行保存！")]
-        public void J9_ExcelSavesThatAreRefused(string editMode, string button, string refusal)
+        public void ExcelSavesThatAreRefused(string editMode, string button, string refusal)
         {
             if (Harness.Isolated(new object[] { editMode, button, refusal })) return;
             using (Site site = new Site("报表.xlsx", "原表"))
@@ -45,7 +45,7 @@ namespace WxDocEditor.Tests
         [InlineData("报表.xlsx", "11", "当前模式不支持打印！", false)]
         [InlineData("演示.pptx", "11", "当前模式不支持打印！", false)]
         [InlineData("报表.xlsx", "24", "文档提交保存成功，现在是否关闭编辑器？", true)]
-        public void J10_ExcelAndPowerPointPrintRules(string fileName, string editMode, string message, bool printed)
+        public void ExcelAndPowerPointPrintRules(string fileName, string editMode, string message, bool printed)
         {
             if (Harness.Isolated(new object[] { fileName, editMode, message, printed })) return;
             using (Site site = new Site(fileName, "原文"))
@@ -61,7 +61,7 @@ namespace WxDocEditor.Tests
         [Theory]
         [InlineData("报表.xlsx", "文档提交保存成功，现在是否关闭编辑器？")]
         [InlineData("演示.pptx", "文档提交保存成功！")]
-        public void J11_ExcelAsksToCloseAndPowerPointSaysSaved(string fileName, string message)
+        public void ExcelAsksToCloseAndPowerPointSaysSaved(string fileName, string message)
         {
             if (Harness.Isolated(new object[] { fileName, message })) return;
             using (Site site = new Site(fileName, "原文", "E001"))
@@ -81,7 +81,7 @@ namespace WxDocEditor.Tests
         }
 
         [Fact]
-        public void J12_ExcelAsksBeforeDiscardingUnsavedChanges()
+        public void ExcelAsksBeforeDiscardingUnsavedChanges()
         {
             if (Harness.Isolated()) return;
             using (Site site = new Site("报表.xlsx", "原表", "E001"))

@@ -22,7 +22,7 @@ namespace WxDocEditor.Tests
         }
 
         [Fact]
-        public void J1_SecondStartWarnsAndExits()
+        public void SecondStartWarnsAndExits()
         {
             // Under Mono another process is known by its executable's name, so both start through a
             // copy of mono named WxDocEditor, as the README's start command does.
@@ -52,7 +52,7 @@ namespace WxDocEditor.Tests
         }
 
         [Fact]
-        public void J2_DownloadsAndOpensTheDocumentInWord()
+        public void DownloadsAndOpensTheDocumentInWord()
         {
             if (Harness.Isolated()) return;
             using (Site site = new Site("合同.docx", "采购合同"))
@@ -72,7 +72,7 @@ namespace WxDocEditor.Tests
         [InlineData("1001=合同.docx", "请求文件失败：员工不存在：E009")]
         [InlineData("1002=合同.docx", "请求文件失败：附件不存在：1001")]
         [InlineData("1001=../合同.docx", "请求文件失败：文件名无效！")]
-        public void J3_LoadErrorsAreShownInTheWindow(string site, string error)
+        public void LoadErrorsAreShownInTheWindow(string site, string error)
         {
             if (Harness.Isolated(new object[] { site, error })) return;
             string url = "http://127.0.0.1:" + Harness.FreePort(), empHash = "E001";
@@ -102,7 +102,7 @@ namespace WxDocEditor.Tests
         [InlineData("open", "文件\"合同.docx\"已在编辑中，不能同时多次编辑！")]
         [InlineData("E002", "文件已被 李四 锁定，不能多人同时进行编辑！")]
         [InlineData("E001", "")]
-        public void J4_EditModeGuards(string holder, string warning)
+        public void EditModeGuards(string holder, string warning)
         {
             if (Harness.Isolated(new object[] { holder, warning })) return;
             using (Site site = new Site("合同.docx", "原文", holder == "open" ? null : holder))
@@ -120,7 +120,7 @@ namespace WxDocEditor.Tests
         }
 
         [Fact]
-        public void J5_UnsupportedTypeIsRefused()
+        public void UnsupportedTypeIsRefused()
         {
             if (Harness.Isolated()) return;
             using (Site site = new Site("说明.txt"))
@@ -135,7 +135,7 @@ namespace WxDocEditor.Tests
         [InlineData("none", "尚未安装PDF签章软件，不能打开PDF进行编辑！")]
         [InlineData("/missing/iStylePDF", "尚未安装PDF签章软件，不能打开PDF进行编辑！")]
         [InlineData("stand-in", "")]
-        public void J6_PdfOpensInTheSigningProgram(string registered, string warning)
+        public void PdfOpensInTheSigningProgram(string registered, string warning)
         {
             if (Harness.Isolated(new object[] { registered, warning })) return;
             string signer = registered != "stand-in" ? registered
@@ -158,7 +158,7 @@ namespace WxDocEditor.Tests
         [Theory]
         [InlineData("open")]
         [InlineData("loading")]
-        public void J13_ProgressWindowOnlyHidesWhileOpenAndStopsLoadingWhenClosed(string state)
+        public void ProgressWindowOnlyHidesWhileOpenAndStopsLoadingWhenClosed(string state)
         {
             if (Harness.Isolated(new object[] { state })) return;
             if (state == "open")

@@ -17,7 +17,7 @@ namespace WxDocEditor.Tests
         [InlineData("24", "/SignType:1", "保护: wdNoProtection    修订: 跟踪, 显示")]
         [InlineData("0", "", "保护: wdNoProtection    修订: 不跟踪, 隐藏")]
         [InlineData("1", "", "保护: wdAllowOnlyReading    修订: 不跟踪, 隐藏")]
-        public void J7_WordOpeningRules(string editMode, string signType, string status)
+        public void WordOpeningRules(string editMode, string signType, string status)
         {
             if (Harness.Isolated(new object[] { editMode, signType, status })) return;
             using (Site site = new Site("合同.docx"))
@@ -31,7 +31,7 @@ namespace WxDocEditor.Tests
         }
 
         [Fact]
-        public void J7_WithFtpIdTheStoredFileOpensUnsaved()
+        public void WithFtpIdTheStoredFileOpensUnsaved()
         {
             if (Harness.Isolated()) return;
             using (Site site = new Site("合同.docx"))
@@ -50,7 +50,7 @@ namespace WxDocEditor.Tests
         [InlineData("1", "", "Save As", "阅览中的文件不能进行另存！")]
         [InlineData("0", "", "Save As", "在线编辑的文件不能进行另存！")]
         [InlineData("0", "/SignType:1", "Save", "文件尚未签章保护，不能提交保存！")]
-        public void J9_WordSavesThatAreRefused(string editMode, string signType, string button, string refusal)
+        public void WordSavesThatAreRefused(string editMode, string signType, string button, string refusal)
         {
             if (Harness.Isolated(new object[] { editMode, signType, button, refusal })) return;
             using (Site site = new Site("合同.docx", "原文"))
@@ -66,7 +66,7 @@ namespace WxDocEditor.Tests
         }
 
         [Fact]
-        public void J9_RevisionProtectionIsLiftedForTheSaveAndRestoredAfterTheUpload()
+        public void RevisionProtectionIsLiftedForTheSaveAndRestoredAfterTheUpload()
         {
             if (Harness.Isolated()) return;
             using (Site site = new Site("合同.docx", "原文"))
@@ -86,7 +86,7 @@ namespace WxDocEditor.Tests
         [InlineData("11", "当前模式不支持打印！", false)]
         [InlineData("24", Success, true)]
         [InlineData("0", "", true)]
-        public void J10_WordPrintRules(string editMode, string message, bool printed)
+        public void WordPrintRules(string editMode, string message, bool printed)
         {
             if (Harness.Isolated(new object[] { editMode, message, printed })) return;
             using (Site site = new Site("合同.docx", "原文"))
@@ -103,7 +103,7 @@ namespace WxDocEditor.Tests
         }
 
         [Fact]
-        public void J11_UploadOnSaveRetriesAfterAFailureAndClosesOnYes()
+        public void UploadOnSaveRetriesAfterAFailureAndClosesOnYes()
         {
             if (Harness.Isolated()) return;
             using (Site site = new Site("合同.docx", "原文"))
@@ -125,7 +125,7 @@ namespace WxDocEditor.Tests
         }
 
         [Fact]
-        public void J11_ADocumentOver21MBUploads()
+        public void ADocumentOver21MBUploads()
         {
             if (Harness.Isolated()) return;
             using (Site site = new Site("合同.docx", "原文"))
@@ -144,7 +144,7 @@ namespace WxDocEditor.Tests
         [Theory]
         [InlineData("0", "")]
         [InlineData("1", "E001")]
-        public void J12_ClosingAsksBeforeDiscardingThenUnlocksInEditModeAndCleansUp(string editMode, string lockAfter)
+        public void ClosingAsksBeforeDiscardingThenUnlocksInEditModeAndCleansUp(string editMode, string lockAfter)
         {
             if (Harness.Isolated(new object[] { editMode, lockAfter })) return;
             using (Site site = new Site("合同.docx", "原文", "E001"))
