@@ -40,8 +40,7 @@ namespace WxDocEditor
         {
             // The process name is used instead of a mutex, so any other process with the same
             // executable name also counts as a running instance and blocks this launch.
-            string curName = System.Diagnostics.Process.GetCurrentProcess().ProcessName;
-            Process[] processesByName = Process.GetProcessesByName(curName);
+            Process[] processesByName = Process.GetProcessesByName(Process.GetCurrentProcess().ProcessName);
             // The count includes this process, so more than one means another instance is already
             // running; the second launch shows the warning and returns before any arguments are
             // read.

@@ -18,8 +18,7 @@ namespace WxDocEditor
             // Dates are written as "\/Date(ticks)\/" so readers expecting that format can parse
             // them.
             settings.DateFormatHandling = DateFormatHandling.MicrosoftDateFormat;//use json with microsoft date format
-            string jsons = JsonConvert.SerializeObject(obj, settings);
-            return ReplaceJson(jsons);
+            return ReplaceJson(JsonConvert.SerializeObject(obj, settings));
         }
 
         /// <summary>
@@ -29,8 +28,7 @@ namespace WxDocEditor
         /// <returns>返回被替换后的json字符串</returns>
         private static string ReplaceJson(string json)
         {
-            string str = json.Replace("\\u000d", "\r").Replace("\\u000a", "\n").Replace("\\u003c", "<").Replace("\\u003d", "=").Replace("\\u003e", ">").Replace("\\u0027", "'");
-            return str;
+            return json.Replace("\\u000d", "\r").Replace("\\u000a", "\n").Replace("\\u003c", "<").Replace("\\u003d", "=").Replace("\\u003e", ">").Replace("\\u0027", "'");
         }
 
         /// <summary>
@@ -53,8 +51,7 @@ namespace WxDocEditor
                 {
                     using (JsonTextReader reader = new JsonTextReader(sr))
                     {
-                        T t = serializer.Deserialize<T>(reader);
-                        return t;
+                        return serializer.Deserialize<T>(reader);
                     }
                 }
             }
@@ -78,8 +75,7 @@ namespace WxDocEditor
         {
             try
             {
-                Dictionary<string, object> jsToDic = JsonConvert.DeserializeObject<Dictionary<string, object>>(jsonString);
-                return jsToDic;
+                return JsonConvert.DeserializeObject<Dictionary<string, object>>(jsonString);
             }
             catch (Exception ex)
             {
@@ -120,9 +116,7 @@ namespace WxDocEditor
                 {
                     // "as" turns a result of the wrong type into null, and JSON "null" also yields
                     // null, so callers must handle a null list.
-                    object o = serializer.Deserialize(new JsonTextReader(sr), typeof(List<T>));
-                    List<T> rtn = o as List<T>;
-                    return rtn;
+                    return serializer.Deserialize(new JsonTextReader(sr), typeof(List<T>)) as List<T>;
                 }
             }
             catch (Exception ex)

@@ -25,7 +25,7 @@ namespace WxDocEditor
         /// <param name="message"></param>
         public static void Debug(string message)
         {
-            string display_messsage = FormatString("Debug", message);
+            string displayMessage = FormatString("Debug", message);
         }
 
         /// <summary>
@@ -34,11 +34,11 @@ namespace WxDocEditor
         /// <param name="message"></param>
         public static void Error(string message)
         {
-            string display_messsage = FormatString("Error", message);
+            string displayMessage = FormatString("Error", message);
 
 
 #if TRACE
-            System.Diagnostics.Trace.TraceError(display_messsage);
+            System.Diagnostics.Trace.TraceError(displayMessage);
 #endif
         }
 
@@ -48,10 +48,10 @@ namespace WxDocEditor
         /// <param name="message"></param>
         public static void Error(Exception ex)
         {
-            string display_messsage = FormatString("Error", ex.Message);
+            string displayMessage = FormatString("Error", ex.Message);
 
 #if TRACE
-            System.Diagnostics.Trace.TraceError(display_messsage);
+            System.Diagnostics.Trace.TraceError(displayMessage);
 #endif
         }
 
@@ -61,10 +61,10 @@ namespace WxDocEditor
         /// <param name="message"></param>
         public static void Warning(string message)
         {
-            string display_messsage = FormatString("Warning", message);
+            string displayMessage = FormatString("Warning", message);
 
 #if TRACE
-            System.Diagnostics.Trace.TraceWarning(display_messsage);
+            System.Diagnostics.Trace.TraceWarning(displayMessage);
 #endif
         }
 
@@ -74,10 +74,10 @@ namespace WxDocEditor
         /// <param name="message"></param>
         public static void Info(string message)
         {
-            string display_messsage = FormatString("Info", message);
+            string displayMessage = FormatString("Info", message);
 
 #if TRACE
-            System.Diagnostics.Trace.TraceInformation(display_messsage);
+            System.Diagnostics.Trace.TraceInformation(displayMessage);
 #endif
         }
 
@@ -93,8 +93,7 @@ namespace WxDocEditor
             Type callerType = stackTrace.GetFrame(2).GetMethod().DeclaringType;
             string methodName = stackTrace.GetFrame(2).GetMethod().Name;
 
-            string callInfo = $@"[{type}]{DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")},{callerType.Name}->{methodName}:{message}";
-            return callInfo;
+            return $@"[{type}]{DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")},{callerType.Name}->{methodName}:{message}";
         }
 
     }
