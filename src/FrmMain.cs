@@ -114,8 +114,7 @@ namespace WxDocEditor
                 string lockedBy = retDict["fileLockedBy"].ToString();
 
                 //验证文件类型
-                string ext = Path.GetExtension(fileName);
-                string type = ext.TrimStart('.').ToLower();
+                string type = Path.GetExtension(fileName).TrimStart('.').ToLower();
 
                 //编辑模式：文档锁定、文件占用
                 if (Program.IsEditMode)
@@ -163,12 +162,12 @@ namespace WxDocEditor
                 //接收文件
                 tbxInfo.Text = "正在加载\"" + fileName + "\"...";
                 int fileLength = Convert.ToInt32(retDict["fileLength"]);
-                string url2 = Program.GetUrl("download");
+                string downloadUrl = Program.GetUrl("download");
                 if (!string.IsNullOrEmpty(Program.FtpId))
                 {
-                    url2 += "&FtpId=" + Program.FtpId;
+                    downloadUrl += "&FtpId=" + Program.FtpId;
                 }
-                var http = (HttpWebRequest)WebRequest.Create(url2);
+                var http = (HttpWebRequest)WebRequest.Create(downloadUrl);
                 using var resp = (HttpWebResponse)http.GetResponse();
                 using Stream stream = resp.GetResponseStream();
                 using Stream fileStream = new FileStream(localFile, FileMode.Create);
@@ -229,8 +228,7 @@ namespace WxDocEditor
             RegistryKey regKey1 = Registry.ClassesRoot.OpenSubKey(@"Applications\iStylePDF.exe\shell\open\command");
             if (regKey1 != null)
             {
-                string val1 = regKey1.GetValue("", "").ToString().Replace("\"%1\"", "").Trim();
-                string path1 = val1.Trim('\"');
+                string path1 = regKey1.GetValue("", "").ToString().Replace("\"%1\"", "").Trim().Trim('\"');
                 regKey1.Close();
                 if (File.Exists(path1))
                 {
@@ -240,8 +238,7 @@ namespace WxDocEditor
             RegistryKey regKey2 = Registry.ClassesRoot.OpenSubKey(@"Applications\iWebPDF.exe\shell\open\command");
             if (regKey2 != null)
             {
-                string val2 = regKey2.GetValue("", "").ToString().Replace("\"%1\"", "").Trim();
-                string path2 = val2.Trim('\"');
+                string path2 = regKey2.GetValue("", "").ToString().Replace("\"%1\"", "").Trim().Trim('\"');
                 regKey2.Close();
                 if (File.Exists(path2))
                 {
@@ -310,8 +307,7 @@ namespace WxDocEditor
             // Office raises this event for every open document; only the file this helper
             // downloaded (compared case-insensitively by full path) is handled. The same check
             // opens every Office handler below.
-            int ret = string.Compare(Doc.FullName, localPath, true);
-            if (ret != 0)
+            if (string.Compare(Doc.FullName, localPath, true) != 0)
             {
                 return;
             }
@@ -334,20 +330,16 @@ namespace WxDocEditor
                 {
                     //先赋标志，以免出现“该文档正在被另一用户编辑”的提示
                     Microsoft.Office.Interop.Word.Application app = Doc.Application;
-                    object saveLockOwner = false;
-                    object always = Missing.Value;
-                    object zero = Missing.Value;
+                    object saveChanges = false;
+                    object missing = Missing.Value;
                     // Closing with save set to false before Quit prevents a second save prompt and
                     // the "in use by another user" message the comment mentions; isClose then
                     // tells UploadFile to stop.
-                    Doc.Close(ref saveLockOwner, ref always, ref zero);
+                    Doc.Close(ref saveChanges, ref missing, ref missing);
                     //验证是否需要退出
                     if (app.Documents.Count == 0)
                     {
-                        object miss1 = Missing.Value;
-                        object miss2 = Missing.Value;
-                        object miss3 = Missing.Value;
-                        app.Quit(ref miss1, ref miss2, ref miss3);
+                        app.Quit(ref missing, ref missing, ref missing);
                     }
                     //直接退出编辑器
                     isClose = true;
@@ -363,8 +355,7 @@ namespace WxDocEditor
         private void excel_WorkbookBeforeClose(Workbook Wb, ref bool Cancel)
         {
             string localPath = Path.Combine(filePath, fileName);
-            int ret = string.Compare(Wb.FullName, localPath, true);
-            if (ret != 0)
+            if (string.Compare(Wb.FullName, localPath, true) != 0)
             {
                 return;
             }
@@ -436,15 +427,14 @@ namespace WxDocEditor
             // document.
             if (string.IsNullOrEmpty(Program.SignType) && doc.ProtectionType == WdProtectionType.wdNoProtection)//无文档保护
             {
-                WdProtectionType protectMode = WdProtectionType.wdAllowOnlyRevisions;
                 object noReset = true;
                 // The same password "Wx" + AccId is used for every Protect and Unprotect call
                 // here; changing one without the others leaves documents that cannot be
                 // unprotected.
-                object blankPassword = "Wx" + Program.AccId;
+                object password = "Wx" + Program.AccId;
                 object useIRM = Missing.Value;
                 object enforceStyleLock = Missing.Value;
-                doc.Protect(protectMode, ref noReset, ref blankPassword, ref useIRM, ref enforceStyleLock);
+                doc.Protect(WdProtectionType.wdAllowOnlyRevisions, ref noReset, ref password, ref useIRM, ref enforceStyleLock);
             }
 
             //进行标记修订
@@ -466,8 +456,7 @@ namespace WxDocEditor
         void word_DocumentOpen(Document doc)
         {
             string localPath = Path.Combine(filePath, fileName);
-            int ret = string.Compare(doc.FullName, localPath, true);
-            if (ret != 0)
+            if (string.Compare(doc.FullName, localPath, true) != 0)
             {
                 return;
             }
@@ -497,10 +486,10 @@ namespace WxDocEditor
                 if (doc.ProtectionType == WdProtectionType.wdNoProtection)//无文档保护
                 {
                     object noReset = true;
-                    object blankPassword = "Wx" + Program.AccId;
+                    object password = "Wx" + Program.AccId;
                     object useIRM = Missing.Value;
                     object enforceStyleLock = Missing.Value;
-                    doc.Protect(WdProtectionType.wdAllowOnlyReading, ref noReset, ref blankPassword, ref useIRM, ref enforceStyleLock);
+                    doc.Protect(WdProtectionType.wdAllowOnlyReading, ref noReset, ref password, ref useIRM, ref enforceStyleLock);
                 }
             }
 
@@ -525,8 +514,7 @@ namespace WxDocEditor
         void excel_WorkbookOpen(Workbook Wb)
         {
             string localPath = Path.Combine(filePath, fileName);
-            int ret = string.Compare(Wb.FullName, localPath, true);
-            if (ret != 0)
+            if (string.Compare(Wb.FullName, localPath, true) != 0)
             {
                 return;
             }
@@ -556,8 +544,7 @@ namespace WxDocEditor
         void ppt_PresentationOpen(Presentation Pres)
         {
             string localPath = Path.Combine(filePath, fileName);
-            int ret = string.Compare(Pres.FullName, localPath, true);
-            if (ret != 0)
+            if (string.Compare(Pres.FullName, localPath, true) != 0)
             {
                 return;
             }
@@ -568,8 +555,7 @@ namespace WxDocEditor
         void word_DocumentBeforeSave(Document Doc, ref bool SaveAsUI, ref bool Cancel)
         {
             string localPath = Path.Combine(filePath, fileName);
-            int ret = string.Compare(Doc.FullName, localPath, true);
-            if (ret != 0)
+            if (string.Compare(Doc.FullName, localPath, true) != 0)
             {
                 return;
             }
@@ -612,8 +598,8 @@ namespace WxDocEditor
                     {
                         if (_doc.ProtectionType == WdProtectionType.wdAllowOnlyRevisions)
                         {
-                            object blankPassword = "Wx" + Program.AccId;
-                            _doc.Unprotect(ref blankPassword);
+                            object password = "Wx" + Program.AccId;
+                            _doc.Unprotect(ref password);
                         }
                     }
                     catch { }
@@ -630,8 +616,7 @@ namespace WxDocEditor
         void excel_WorkbookBeforeSave(Workbook Wb, bool SaveAsUI, ref bool Cancel)
         {
             string localPath = Path.Combine(filePath, fileName);
-            int ret = string.Compare(Wb.FullName, localPath, true);
-            if (ret != 0)
+            if (string.Compare(Wb.FullName, localPath, true) != 0)
             {
                 return;
             }
@@ -659,8 +644,7 @@ namespace WxDocEditor
         void ppt_PresentationBeforeSave(Presentation Pres, ref bool Cancel)
         {
             string localPath = Path.Combine(filePath, fileName);
-            int ret = string.Compare(Pres.FullName, localPath, true);
-            if (ret != 0)
+            if (string.Compare(Pres.FullName, localPath, true) != 0)
             {
                 return;
             }
@@ -675,8 +659,7 @@ namespace WxDocEditor
         void word_DocumentBeforePrint(Document Doc, ref bool Cancel)
         {
             string localPath = Path.Combine(filePath, fileName);
-            int ret = string.Compare(Doc.FullName, localPath, true);
-            if (ret != 0)
+            if (string.Compare(Doc.FullName, localPath, true) != 0)
             {
                 return;
             }
@@ -698,8 +681,7 @@ namespace WxDocEditor
         void excel_WorkbookBeforePrint(Workbook Wb, ref bool Cancel)
         {
             string localPath = Path.Combine(filePath, fileName);
-            int ret = string.Compare(Wb.FullName, localPath, true);
-            if (ret != 0)
+            if (string.Compare(Wb.FullName, localPath, true) != 0)
             {
                 return;
             }
@@ -719,8 +701,7 @@ namespace WxDocEditor
         void ppt_PresentationPrint(Presentation Pres)
         {
             string localPath = Path.Combine(filePath, fileName);
-            int ret = string.Compare(Pres.FullName, localPath, true);
-            if (ret != 0)
+            if (string.Compare(Pres.FullName, localPath, true) != 0)
             {
                 return;
             }
@@ -744,7 +725,7 @@ namespace WxDocEditor
         check:
             //检查文档是否已经被修改过
             string localPath = Path.Combine(filePath, fileName);
-            DateTime now = System.IO.File.GetLastWriteTime(localPath);
+            DateTime now = File.GetLastWriteTime(localPath);
             // doSave forces an upload even when the timestamp did not move, which covers a save
             // after a failed upload that Office wrote without changing the file; lastWriteOn is
             // advanced before uploading so one save is sent once.
@@ -808,11 +789,11 @@ namespace WxDocEditor
                 http.AllowAutoRedirect = true;
                 http.Method = "POST";
                 //构建分割条，用十六进制时间刻度数做随机数
-                string bondary = DateTime.Now.Ticks.ToString("X"); // 随机分隔线
-                http.ContentType = "multipart/form-data;charset=utf-8;boundary=" + bondary;
+                string boundary = DateTime.Now.Ticks.ToString("X"); // 随机分隔线
+                http.ContentType = "multipart/form-data;charset=utf-8;boundary=" + boundary;
                 //4行数据，分割条-请求头-文件-分割条
-                byte[] bondaryBytes = Encoding.UTF8.GetBytes("\r\n--" + bondary + "\r\n");
-                byte[] bondaryLastBytes = Encoding.UTF8.GetBytes("\r\n--" + bondary + "--\r\n");
+                byte[] boundaryBytes = Encoding.UTF8.GetBytes("\r\n--" + boundary + "\r\n");
+                byte[] lastBoundaryBytes = Encoding.UTF8.GetBytes("\r\n--" + boundary + "--\r\n");
                 StringBuilder sbHeader = new StringBuilder(string.Format(
                     "Content-Disposition:form-data;name=\"EDITFILE\";filename=\"{0}\"\r\nContent-Type:application/octet-stream\r\n\r\n",
                     fileName));
@@ -828,7 +809,7 @@ namespace WxDocEditor
                     using (Stream requestStream = http.GetRequestStream())
                     {
                         tbxInfo.Text = "正在提交 \"" + fileName + "\"...";
-                        requestStream.Write(bondaryBytes, 0, bondaryBytes.Length);
+                        requestStream.Write(boundaryBytes, 0, boundaryBytes.Length);
                         requestStream.Write(postHeaderBytes, 0, postHeaderBytes.Length);
                         int bytesGot = 0;
                         byte[] buffer = new byte[2048];
@@ -849,14 +830,13 @@ namespace WxDocEditor
                             progressBar.Value = (int)(100L * bytesGot / fi.Length);
                             bytesRead = fileStream.Read(buffer, 0, buffer.Length);
                         }
-                        requestStream.Write(bondaryLastBytes, 0, bondaryLastBytes.Length);
+                        requestStream.Write(lastBoundaryBytes, 0, lastBoundaryBytes.Length);
                     }
                     isUploading = false;
                 }
                 //获取服务端返回
-                var webRespon = http.GetResponse() as HttpWebResponse;
-                Stream stream = webRespon.GetResponseStream();
-                using (StreamReader sr = new StreamReader(stream, Encoding.UTF8))
+                var webResponse = http.GetResponse() as HttpWebResponse;
+                using (StreamReader sr = new StreamReader(webResponse.GetResponseStream(), Encoding.UTF8))
                 {
                     if (isClose)
                     {
@@ -888,8 +868,7 @@ namespace WxDocEditor
 
                         }
                         //在文档类型下直接退出，不过多交互
-                        string ext = Path.GetExtension(fileName);
-                        string type = ext.TrimStart('.').ToLower();
+                        string type = Path.GetExtension(fileName).TrimStart('.').ToLower();
                         // Only Word and Excel offer closing after a successful upload; PowerPoint
                         // has no stored object to close.
                         if (type == "doc" || type == "docx" || type == "xls" || type == "xlsx")
@@ -901,17 +880,13 @@ namespace WxDocEditor
                                 if (_doc != null)
                                 {
                                     Microsoft.Office.Interop.Word.Application app = _doc.Application;
-                                    object saveLockOwner = false;
-                                    object always = Missing.Value;
-                                    object zero = Missing.Value;
-                                    _doc.Close(ref saveLockOwner, ref always, ref zero);
+                                    object saveChanges = false;
+                                    object missing = Missing.Value;
+                                    _doc.Close(ref saveChanges, ref missing, ref missing);
                                     //验证是否需要退出
                                     if (app.Documents.Count == 0)
                                     {
-                                        object miss1 = Missing.Value;
-                                        object miss2 = Missing.Value;
-                                        object miss3 = Missing.Value;
-                                        app.Quit(ref miss1, ref miss2, ref miss3);
+                                        app.Quit(ref missing, ref missing, ref missing);
                                     }
                                 }
                                 else if (_workbook != null)
