@@ -29,8 +29,8 @@ namespace WxDocEditor
         private void InitializeComponent()
         {
             System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(FrmMain));
-            this.progressBar = new System.Windows.Forms.ProgressBar();
-            this.tbxInfo = new System.Windows.Forms.TextBox();
+            this.progressBar = new FormThreadProgressBar();
+            this.tbxInfo = new FormThreadTextBox();
             this.SuspendLayout();
             // 
             // progressBar
@@ -51,6 +51,7 @@ namespace WxDocEditor
             this.tbxInfo.ReadOnly = true;
             this.tbxInfo.Size = new System.Drawing.Size(418, 54);
             this.tbxInfo.TabIndex = 1;
+            this.tbxInfo.TabStop = false;
             // 
             // FrmMain
             // 
@@ -74,7 +75,7 @@ namespace WxDocEditor
 
         #endregion
 
-        private System.Windows.Forms.ProgressBar progressBar;
-        private System.Windows.Forms.TextBox tbxInfo;
+        private FormThreadProgressBar progressBar;
+        private FormThreadTextBox tbxInfo;
     }
 }

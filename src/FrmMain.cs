@@ -300,6 +300,37 @@ namespace WxDocEditor
             }
         }
 
+        //信息文字与进度条由下载、监控线程更新，交给窗口线程执行，不等待其完成
+        static void OnFormThread(Control control, Action action)
+        {
+            Form form = control.FindForm();
+            if (form != null && form.InvokeRequired && form.IsHandleCreated)
+            {
+                form.BeginInvoke(action);
+            }
+            else
+            {
+                action();
+            }
+        }
+
+        class FormThreadTextBox : TextBox
+        {
+            public override string Text
+            {
+                get { return base.Text; }
+                set { OnFormThread(this, () => base.Text = value); }
+            }
+        }
+
+        class FormThreadProgressBar : ProgressBar
+        {
+            public override void Refresh()
+            {
+                OnFormThread(this, base.Refresh);
+            }
+        }
+
         //阅读模式自动关闭文件
         private void word_DocumentBeforeClose(Document Doc, ref bool Cancel)
         {
