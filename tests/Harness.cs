@@ -94,9 +94,8 @@ namespace WxDocEditor.Tests
             string command = "\"" + type.Assembly.Location + "\" " + type.FullName + " " + test + " " +
                 string.Join(" ", (args ?? new object[0]).Select(arg => "\"" + arg.ToString().Replace("\"", "\\\"") + "\""));
             string errors = "";
-            // Up to three tries: the program activates its window and sets its text from worker
-            // threads, which Mono's WinForms now and then does not survive (a NullReferenceException
-            // in XplatUIX11.Activate on the download thread).
+            // Up to three tries: the program activates its window from worker threads, which Mono's
+            // WinForms now and then does not survive.
             for (int attempt = 0; attempt < 3; attempt++)
             {
                 using (Process child = Process.Start(new ProcessStartInfo("mono", command) { UseShellExecute = false, RedirectStandardError = true }))

@@ -168,6 +168,9 @@ namespace Microsoft.Office.StandIn
                     {
                         ui = new Control();
                         IntPtr handle = ui.Handle;
+                        // Mono's UI threads share one wake-up signal, and another thread may take this
+                        // one's: the timer bounds how long an Invoke here can go unnoticed.
+                        new System.Windows.Forms.Timer { Interval = 100, Enabled = true };
                         ready.Set();
                         System.Windows.Forms.Application.Run();
                     }) { IsBackground = true };
